@@ -100,10 +100,15 @@ internal static class PlayerNames
     /// "Alice, Bob and Carol". Ids nobody has heard a name for get the same fallback Of uses.
     public static string List(IReadOnlyList<ulong> clients)
     {
+        var now = Time.unscaledTime;
+        // Like Of: a client that paused itself never calls Of, and nothing else names the players there.
+        if (now >= _nextLook)
+        {
+            Refresh(now);
+        }
         var names = new List<string>();
         foreach (var client in clients)
         {
-            // Reads the cached names only. Unlike Of, it never starts a lookup.
             names.Add(Names.TryGetValue(client, out var name) ? name : client == 0 ? "The host" : "A teammate");
         }
         if (names.Count <= 1)
