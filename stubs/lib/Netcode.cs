@@ -25,7 +25,6 @@ namespace Unity.Netcode
 {
     public class NetworkClient
     {
-        public ulong ClientId { get; internal set; }
     }
 
     /// The host is client id 0; each client that joins gets the next id. A client reaches only the host.
@@ -134,7 +133,7 @@ namespace Unity.Netcode
 
         private void Connected(ulong id)
         {
-            if (IsServer) { ConnectedClients[id] = new NetworkClient { ClientId = id }; }
+            if (IsServer) { ConnectedClients[id] = new NetworkClient(); }
             OnClientConnectedCallback?.Invoke(id);
         }
 

@@ -32,7 +32,7 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; }
         public TextWrappingModes textWrappingMode { get; set; }
         public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get; set; } = true;
+        public bool richText { get; set; }
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }
     }

@@ -5,7 +5,7 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public Color color { get; set; }
-        public bool raycastTarget { get; set; } = true;
+        public bool raycastTarget { get; set; }
         public RectTransform rectTransform => (RectTransform)transform;
     }
 
