@@ -34,8 +34,8 @@ namespace SpellBrigadeCoopPause
             _log = log;
             try
             {
-                /// Keeps the previous file and finds its last step: anything other than the clean-exit
-                /// marker means that session was cut off there.
+                // Keeps the previous file and finds its last step: anything other than the clean-exit
+                // marker means that session was cut off there.
                 if (File.Exists(FilePath))
                 {
                     // Copied before the FileMode.Create below empties the file. In the other

@@ -94,12 +94,12 @@ namespace SpellBrigadeCoopPause.Game
             // registered, even if it sits at the same address.
             if (!Connected(nm)) { _registeredOn = IntPtr.Zero; return; }
             CustomMessagingManager cmm = nm.CustomMessagingManager;
-            /// The handler is registered once per messaging manager, not once ever.
+            // The handler is registered once per messaging manager, not once ever.
             if (_registeredOn == cmm.Pointer) { return; }
             // The converted delegate is built once, kept in a static field, and reused for every
             // manager.
             ModLog.Step("PauseNet: registering the named message handler");
-            /// The managed delegate has to be converted to a native one or Unity cannot call it.
+            // The managed delegate has to be converted to a native one or Unity cannot call it.
             if (_handler == null) { _handler = DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>((Action<ulong, FastBufferReader>)OnReceived); }
             cmm.RegisterNamedMessageHandler(MessageName, _handler);
             _registeredOn = cmm.Pointer;
@@ -132,15 +132,15 @@ namespace SpellBrigadeCoopPause.Game
                 // * 2 with room to spare: a 20-char payload gets 104 bytes. A write that does not
                 // fit throws and is logged below.
                 var data = new FastBufferWriter(payload.Length * 2 + 64, Allocator.Temp);
-                /// Disposed here: the writer holds native memory.
+                // Disposed here: the writer holds native memory.
                 using (data)
                 {
                     // toServer takes precedence over `to`. With neither, the message goes to
                     // everyone in the session.
                     data.WriteValueSafe(payload);
-                    /// The messaging manager of the session now running.
+                    // The messaging manager of the session now running.
                     CustomMessagingManager cmm = nm.CustomMessagingManager;
-                    /// Requests go to the host; on the host that is itself.
+                    // Requests go to the host; on the host that is itself.
                     if (toServer) { cmm.SendNamedMessage(MessageName, ServerClientId, data); }
                     else if (to.HasValue) { cmm.SendNamedMessage(MessageName, to.Value, data); }
                     else { cmm.SendNamedMessageToAll(MessageName, data); }
@@ -158,7 +158,7 @@ namespace SpellBrigadeCoopPause.Game
             try
             {
                 reader.ReadValueSafe(out string payload);
-                /// The host listens for requests, every client listens for states.
+                // The host listens for requests, every client listens for states.
                 if (IsHost(Manager))
                 {
                     // On the host, a payload is tried as a request, then as a hello; anything else
@@ -174,7 +174,7 @@ namespace SpellBrigadeCoopPause.Game
                     }
                     return;
                 }
-                /// Only the host's messages count.
+                // Only the host's messages count.
                 if (sender != ServerClientId) { return; }
                 // Clients drop anything not sent by the host. Payloads are tried in this order;
                 // one that would decode as more than one kind goes to the first.

@@ -57,7 +57,7 @@ namespace SpellBrigadeCoopPause.Game
             if (_shownSmall != small) { _small.text = small; _shownSmall = small; }
             // Set on every call, since the accent can change while the text stays the same.
             _big.color = accent ?? TextColor;
-            /// Until the game's font is found, it is looked for again every FontRetrySeconds.
+            // Until the game's font is found, it is looked for again every FontRetrySeconds.
             if (_font == null && now >= _nextFontTry) { TryGameFont(now); }
         }
 
@@ -122,7 +122,7 @@ namespace SpellBrigadeCoopPause.Game
             t.overflowMode = TextOverflowModes.Overflow;
             t.richText = false;
             t.raycastTarget = false;
-            /// The outline keeps the text readable over a bright level.
+            // The outline keeps the text readable over a bright level.
             t.outlineWidth = 0.15f;
             t.outlineColor = new Color32(0, 0, 0, 255);
             Stretch(t.rectTransform, anchorMin, anchorMax);
@@ -144,7 +144,7 @@ namespace SpellBrigadeCoopPause.Game
             _nextFontTry = now + FontRetrySeconds;
             try
             {
-                /// Fonts are counted by their native pointer.
+                // Fonts are counted by their native pointer.
                 Il2CppArrayBase<TextMeshProUGUI> all = UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>();
                 // One font can come back as different managed wrappers, but the native pointer is
                 // the same for all of them.
@@ -163,7 +163,7 @@ namespace SpellBrigadeCoopPause.Game
                 // With no active game text, _font stays null and Show looks again after
                 // FontRetrySeconds.
                 if (count.Count == 0) { return; }
-                /// The font most active texts use: the game's main font.
+                // The font most active texts use: the game's main font.
                 _font = count.Values.OrderByDescending(c => c.Texts).First().Font;
                 if (_big != null) { _big.font = _font; }
                 if (_small != null) { _small.font = _font; }
