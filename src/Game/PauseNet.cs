@@ -65,7 +65,7 @@ namespace SpellBrigadeCoopPause.Game
                 // On the host, any player id other than the host's 0 is a second player.
                 foreach (ulong pid in PlayerNames.PlayerIds)
                 {
-                    if (pid != 0) { return true; }
+                    if (pid != ServerClientId) { return true; }
                 }
                 return false;
             }
@@ -81,7 +81,7 @@ namespace SpellBrigadeCoopPause.Game
                 // Only the host checks. A client, or a machine outside a session, treats every id
                 // as present, and so does a failed lookup.
                 if (!IsHost(nm)) { return true; }
-                return client == 0 || nm.ConnectedClients.ContainsKey(client);
+                return client == ServerClientId || nm.ConnectedClients.ContainsKey(client);
             }
             catch { return true; }
         }

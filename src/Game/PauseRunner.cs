@@ -195,7 +195,7 @@ public class PauseRunner : MonoBehaviour
         {
             Time.timeScale = 1f;
         }
-        ModLog.Step("clean exit");
+        ModLog.Step(ModLog.CleanExit);
     }
 
     /// <summary>
@@ -308,7 +308,7 @@ public class PauseRunner : MonoBehaviour
             // The cooldown is skipped while already paused, and the host (client 0) never waits.
             var left = Session.Phase == PausePhase.Paused
                 ? 0f
-                : Session.CooldownLeft(client, now, ModConfig.PauseCooldownSeconds.Value, 0UL);
+                : Session.CooldownLeft(client, now, ModConfig.PauseCooldownSeconds.Value, PauseNet.ServerClientId);
             if (left > 0f)
             {
                 ModLog.Info($"Player {client} may not pause for another {left:0.0} s (cooldown).");
@@ -332,7 +332,7 @@ public class PauseRunner : MonoBehaviour
         else if (request == PauseRequest.Force)
         {
             // Only the host's own id may force, and only if the setting allows it.
-            if (client != 0UL || !ModConfig.HostCanForce.Value)
+            if (client != PauseNet.ServerClientId || !ModConfig.HostCanForce.Value)
             {
                 return;
             }
@@ -372,7 +372,7 @@ public class PauseRunner : MonoBehaviour
     private static HashSet<ulong> Voters(NetworkManager nm, float now)
     {
         // The host is always a voter. Modded clients count only while still connected.
-        var voters = new HashSet<ulong> { 0UL };
+        var voters = new HashSet<ulong> { PauseNet.ServerClientId };
         foreach (var client in Roster.Modded(now))
         {
             if (PauseNet.IsConnected(nm, client))
@@ -466,7 +466,7 @@ public class PauseRunner : MonoBehaviour
 
     private static void PublishMissing(NetworkManager nm, float now)
     {
-        _missing = Roster.Missing(PlayerNames.PlayerIds, 0UL, now);
+        _missing = Roster.Missing(PlayerNames.PlayerIds, PauseNet.ServerClientId, now);
         // The joined ids only decide when to log. The list is broadcast every time.
         var key = string.Join(",", _missing);
         if (key != _missingKey)

@@ -51,7 +51,7 @@ internal static class PlayerNames
         {
             return name;
         }
-        return clientId == 0 ? "The host" : "A teammate";
+        return clientId == PauseNet.ServerClientId ? "The host" : "A teammate";
     }
 
     private static void Refresh(float now)
@@ -109,7 +109,7 @@ internal static class PlayerNames
         var names = new List<string>();
         foreach (var client in clients)
         {
-            names.Add(Names.TryGetValue(client, out var name) ? name : client == 0 ? "The host" : "A teammate");
+            names.Add(Names.TryGetValue(client, out var name) ? name : client == PauseNet.ServerClientId ? "The host" : "A teammate");
         }
         if (names.Count <= 1)
         {
